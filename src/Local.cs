@@ -8,7 +8,7 @@ namespace IAmLegend {
         /// <summary>
         /// Difficulty -1 means not yet known. Eligible accepts only 0..4.
         /// </summary>
-        public string Dungeon, Instance; public DateTime Created; public DateTime? Started; public int Deaths; public bool SoloLabelSeen, SoloDeclared; public int Level, DeclaredLevel; public bool LevelFromLog; public int BenchmarkSeconds; public int Difficulty = -1;
+        public string Dungeon, Instance, ZoneName, RaidBoss; public DateTime Created; public DateTime? Started; public int Deaths; public bool SoloLabelSeen, SoloDeclared; public int Level, DeclaredLevel; public bool LevelFromLog; public int BenchmarkSeconds, CrawlBenchmark; public int Difficulty = -1;
         public CombatStats Combat = new CombatStats();
         public List<LevelPoint> Levels = new List<LevelPoint>(); public string Issue = "", CurrentZone = "";
         public List<string> Evidence = new List<string>();
@@ -18,7 +18,7 @@ namespace IAmLegend {
         /// <summary>
         /// Combat is left out of serialization, so a stored run carries no combat detail.
         /// </summary>
-        public string Id { get; set; } public string RuleVersion { get; set; } public string Player { get; set; } public string Server { get; set; } public string Dungeon { get; set; } public string Instance { get; set; } public int Difficulty { get; set; } public string Started { get; set; } public string Finished { get; set; } public int ElapsedSeconds { get; set; } public int Deaths { get; set; } public int Level { get; set; } public int DeclaredLevel { get; set; } public bool LevelFromLog { get; set; } [ScriptIgnore] public CombatStats Combat { get; set; } public List<LevelSegment> LevelSegments { get; set; } public bool SoloDeclared { get; set; } public bool SoloLabelSeen { get; set; } public string Issue { get; set; } public string Origin { get; set; } public List<string> Evidence { get; set; } public int BenchmarkSeconds { get; set; } public LootTotals Loot { get; set; } public bool LootClosed { get; set; }
+        public string Id { get; set; } public string RuleVersion { get; set; } public string Player { get; set; } public string Server { get; set; } public string Dungeon { get; set; } public string RaidBoss { get; set; } public string Instance { get; set; } public int Difficulty { get; set; } public string Started { get; set; } public string Finished { get; set; } public int ElapsedSeconds { get; set; } public int Deaths { get; set; } public int Level { get; set; } public int DeclaredLevel { get; set; } public bool LevelFromLog { get; set; } [ScriptIgnore] public CombatStats Combat { get; set; } public List<LevelSegment> LevelSegments { get; set; } public bool SoloDeclared { get; set; } public bool SoloLabelSeen { get; set; } public string Issue { get; set; } public string Origin { get; set; } public List<string> Evidence { get; set; } public int BenchmarkSeconds { get; set; } public LootTotals Loot { get; set; } public bool LootClosed { get; set; }
         public Run() { Loot = new LootTotals(); }
         /// <summary>
         /// 30 seconds per death, so 2 deaths add 60.
