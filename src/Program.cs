@@ -24,8 +24,10 @@ namespace IAmLegend {
         static int Main(string[] args) {
             var command = args.Length > 0 ? args[0] : "";
             int count, level = 0, tier = 0, seconds = 0;
-            if (!Arguments.TryGetValue(command, out count) || args.Length != count + 1 && !(command == "watch" && args.Length == 4)
-                || args.Length == 4 && (command == "benchmark" ? !int.TryParse(args[2], out tier) || !int.TryParse(args[3], out seconds) : args[2] != "solo" && args[2] != "group" || !int.TryParse(args[3], out level))) {
+            var known = Arguments.TryGetValue(command, out count) && (args.Length == count + 1 || command == "watch" && args.Length == 4);
+            // The last two arguments are a tier and seconds, or a declaration and a level.
+            var valid = args.Length < 4 || (command == "benchmark" ? int.TryParse(args[2], out tier) && int.TryParse(args[3], out seconds) : (args[2] == "solo" || args[2] == "group") && int.TryParse(args[3], out level));
+            if (!known || !valid) {
                 Console.WriteLine(Usage);
                 return 2;
             }

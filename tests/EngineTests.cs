@@ -83,7 +83,7 @@ namespace IAmLegend.Tests {
         [Fact]
         public void CombatCountsEachKindOfLineInsideTheDungeon() {
             var combat = Crawl(
-                Log.At(100, "Bob tells you, 'You slash a rat for 999 points of damage.'"),
+                Log.At(100, "Bob tells you, 'a rat tries to bite YOU, but YOU dodge!'"),
                 Log.At(101, "You slash a rat for 100 points of damage. (Critical)"),
                 Log.At(102, "a rat has taken 20 damage from your Poison Bolt."),
                 Log.At(103, "a rat is pierced by YOUR thorns for 5 points of non-melee damage."),
@@ -95,6 +95,7 @@ namespace IAmLegend.Tests {
                 Log.At(109, "Bob bites a rat for 40 points of damage."),
                 Log.At(110, "Bob says, 'Following you, Master.'"),
                 Log.At(111, "Bob bites a rat for 60 points of damage."),
+                Log.At(112, "Zed bites a rat for 40 points of damage."),
                 Log.At(130, "You slash a bat for 10 points of damage."),
                 Log.At(140, "You have been slain by a bat!")).Combat;
             // The crawl's own fight comes first: 120 given and 45 taken from a fear golem.

@@ -112,6 +112,10 @@ namespace IAmLegend.Tests {
             Assert.True(store.Data.Runs.Single().LootClosed);
             Assert.False(store.Add(RunStore.ReadPacket(open).Single()));
             Assert.True(store.Data.Runs.Single().LootClosed);
+            run.Issue = "Claimed by the player.";
+            RunStore.Export(closed, new[] { run });
+            Assert.False(store.Add(RunStore.ReadPacket(closed).Single()));
+            Assert.Equal("", store.Data.Runs.Single().Issue);
             var local = new RunStore(Log.Folder());
             local.Add(Crawl(folder));
             Assert.False(local.Add(RunStore.ReadPacket(closed).Single()));
