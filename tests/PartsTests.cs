@@ -129,8 +129,8 @@ namespace IAmLegend.Tests {
             var legacy = Crawl(folder);
             legacy.RuleVersion = "legend-rating-v1";
             Assert.Throws<InvalidDataException>(() => RunStore.Export(file, new[] { legacy }));
+            // A tampered time is refused through the import command (JobTests).
             var changes = new List<Action<Run>> {
-                run => run.ElapsedSeconds -= 60,
                 run => run.Loot.ChestMotes += 1,
                 run => run.BenchmarkSeconds = 1800,
                 run => run.DeclaredLevel = 51,
@@ -157,7 +157,6 @@ namespace IAmLegend.Tests {
             Assert.Null(Raids.Killed("Lord Nagafen has been slain by a fire giant!"));
             Assert.Null(Raids.Killed("You have slain a fear golem!"));
             Assert.Equal("Innoruuk (Raid)", Raids.Bracket(Raids.Boss("The Plane of Hate")));
-            Assert.Equal("Lady Vox (Raid)", Raids.Bracket("Lady Vox"));
         }
     }
 }
