@@ -82,8 +82,8 @@ namespace IAmLegend {
                     break;
                 }
                 return 0;
-            } catch (Exception e) when (e is InvalidDataException || e is IOException || e is TypeLoadException) {
-                // Under Mono, WPF's missing assemblies surface as a TypeLoadException.
+            } catch (Exception e) when (e is InvalidDataException || e is IOException || e is TypeLoadException || e is ArgumentException || e is InvalidOperationException) {
+                // Under Mono, WPF's missing assemblies surface as a TypeLoadException; text that is not JSON of the expected types, as the other two.
                 Console.WriteLine(e.Message);
                 return 1;
             }

@@ -128,6 +128,8 @@ namespace IAmLegend.Tests {
             var tampered = Log.Folder();
             Assert.Contains("does not match", Log.Program(tampered, 1, "import", file));
             Assert.Empty(Log.Store(tampered).Data.Runs);
+            File.WriteAllText(file, "plain notes");
+            Assert.Contains("Invalid JSON", Log.Program(tampered, 1, "import", file));
         }
 
         [Fact]
