@@ -83,7 +83,7 @@ namespace IAmLegend {
                 }
                 return 0;
             } catch (Exception e) when (e is InvalidDataException || e is IOException || e is TypeLoadException || e is ArgumentException || e is InvalidOperationException) {
-                // Under Mono, WPF's missing assemblies surface as a TypeLoadException; text that is not JSON of the expected types, as the other two.
+                // Under Mono, WPF's missing assemblies surface as a TypeLoadException; the serializer refuses text that is not JSON of the expected types with the last two.
                 Console.WriteLine(e.Message);
                 return 1;
             }
