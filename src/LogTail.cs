@@ -15,12 +15,16 @@ namespace IAmLegend
         public long BytesRead { get { return offset; } }
         private byte[] anchor = new byte[0];
         private readonly StringBuilder pending = new StringBuilder();
+        private Decoder decoder;
         public LogTail(string file)
         {
             path = file;
             using (var stream = Open())
             {
                 offset = stream.Length; creation = System.IO.File.GetCreationTimeUtc(path);
+                // The text is decoded as ReadLog decodes it: code page 1252 unless the log starts
+                // with a byte order mark.
+                using (var reader = new StreamReader(stream, Encoding.GetEncoding(1252), true, 1024, true)) { reader.Peek(); decoder = reader.CurrentEncoding.GetDecoder(); }
                 // If the file does not end in a newline, the partial last line is skipped up to
                 // the next newline.
                 if (offset > 0) { stream.Position = offset - 1; skipPartial = stream.ReadByte() != 10; }
@@ -46,9 +50,11 @@ namespace IAmLegend
                 if (!anchor.SequenceEqual(check)) throw new IOException("Previously read log content changed. Reconnect and start a fresh instance.");
                 // Reads at most 256 KiB per poll. The rest is picked up on the next poll.
                 stream.Position = offset; var buffer = new byte[262144]; int read = stream.Read(buffer, 0, buffer.Length); offset += read;
-                for (int i = 0; i < read; i++)
+                // The decoder keeps a character cut off at the end of the buffer for the next poll.
+                var text = new char[decoder.GetCharCount(buffer, 0, read)]; int length = decoder.GetChars(buffer, 0, read, text, 0);
+                for (int i = 0; i < length; i++)
                 {
-                    var c = (char)buffer[i];
+                    var c = text[i];
                     // A partial line carries over in pending across polls. A line longer than
                     // 16384 characters is dropped whole.
                     if (c == '\n') { if (!skipPartial) lines.Add(pending.ToString().TrimEnd('\r')); pending.Clear(); skipPartial = false; }

@@ -285,12 +285,18 @@ namespace IAmLegend {
   public long BytesRead { get { return offset; } }
   byte[] anchor = new byte[0];
   readonly StringBuilder pending = new StringBuilder();
+  Decoder decoder;
 
   public LogTail(string file) {
    path = file;
    using (FileStream stream = Open()) {
     offset = stream.Length;
     creation = File.GetCreationTimeUtc(path);
+    // The text is decoded as ReadLog decodes it: code page 1252 unless the log starts with a byte order mark.
+    using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(1252), true, 1024, true)) {
+     reader.Peek();
+     decoder = reader.CurrentEncoding.GetDecoder();
+    }
     if (offset > 0L) {
      stream.Position = offset - 1L;
      // When the file ends mid-line, that partial line is dropped rather than read from its middle.
@@ -329,9 +335,11 @@ namespace IAmLegend {
     // carries over in pending.
     int count = stream.Read(buffer, 0, buffer.Length);
     offset += count;
-    for (int i = 0; i < count; i++) {
-     // Each byte becomes one char of the same code. The text is not run through a code page here.
-     char c = (char)buffer[i];
+    // The decoder keeps a character cut off at the end of the buffer for the next poll.
+    char[] text = new char[decoder.GetCharCount(buffer, 0, count)];
+    int length = decoder.GetChars(buffer, 0, count, text, 0);
+    for (int i = 0; i < length; i++) {
+     char c = text[i];
      if (c == '\n') {
       if (!skipPartial) lines.Add(pending.ToString().TrimEnd('\r'));
       pending.Clear();
