@@ -15,7 +15,7 @@ namespace IAmLegend
         public long BytesRead { get { return offset; } }
         private byte[] anchor = new byte[0];
         private readonly StringBuilder pending = new StringBuilder();
-        private Decoder decoder;
+        private readonly Decoder decoder;
         public LogTail(string file)
         {
             path = file;

@@ -285,14 +285,15 @@ namespace IAmLegend {
   public long BytesRead { get { return offset; } }
   byte[] anchor = new byte[0];
   readonly StringBuilder pending = new StringBuilder();
-  Decoder decoder;
+  readonly Decoder decoder;
 
   public LogTail(string file) {
    path = file;
    using (FileStream stream = Open()) {
     offset = stream.Length;
     creation = File.GetCreationTimeUtc(path);
-    // The text is decoded as ReadLog decodes it: code page 1252 unless the log starts with a byte order mark.
+    // The text is decoded as ReadLog decodes it: code page 1252 unless the log starts with a byte
+    // order mark.
     using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(1252), true, 1024, true)) {
      reader.Peek();
      decoder = reader.CurrentEncoding.GetDecoder();
