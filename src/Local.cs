@@ -23,7 +23,7 @@ namespace IAmLegend {
         /// <summary>
         /// 30 seconds per death, so 2 deaths add 60.
         /// </summary>
-        [ScriptIgnore] public int PenaltySeconds { get { return Deaths * 30; } }
+        [ScriptIgnore] public int PenaltySeconds { get { return Deaths * Rules.DeathSeconds; } }
         [ScriptIgnore] public int LevelBonusSeconds { get { return LevelSegments == null ? 0 : Rules.BonusSeconds(LevelSegments); } }
         [ScriptIgnore] public string LevelBonus { get { return "−" + Rules.Time(LevelBonusSeconds); } }
         /// <summary>

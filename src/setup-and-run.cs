@@ -244,7 +244,7 @@ namespace IAmLegend {
     // The issue is flagged but the result is kept. The elapsed time is clamped to 0–86400.
     if (seconds <= 0d || seconds > 86400d) Active.Issue = "Run duration is outside the supported 1 second–24 hour range.";
     Run run = new Run {
-     RuleVersion = "legend-rating-v2", Player = Player, Server = Server, Dungeon = Active.Dungeon, RaidBoss = Active.RaidBoss, Instance = Active.Instance, Difficulty = Active.Difficulty,
+     RuleVersion = Rules.Version, Player = Player, Server = Server, Dungeon = Active.Dungeon, RaidBoss = Active.RaidBoss, Instance = Active.Instance, Difficulty = Active.Difficulty,
      Started = Rules.Stamp(Active.Started.Value), Finished = Rules.Stamp(time), ElapsedSeconds = (int)Math.Max(0d, Math.Min(86400d, seconds)), Deaths = Active.Deaths,
      SoloDeclared = Active.SoloDeclared, SoloLabelSeen = Active.SoloLabelSeen, Issue = Active.Issue, Origin = "Local log", Evidence = Active.Evidence.ToList(),
      Level = Active.Level, DeclaredLevel = Active.DeclaredLevel, LevelFromLog = Active.LevelFromLog, Combat = Active.Combat
@@ -500,19 +500,19 @@ namespace IAmLegend {
 
   public static void Export(string path, IEnumerable<Run> runs) {
    // The serialize round trip makes copies, so clearing Combat leaves the stored runs untouched.
-   List<Run> copies = Json().Deserialize<List<Run>>(Json().Serialize(runs.Where(r => r.RuleVersion == "legend-rating-v2").ToList()));
+   List<Run> copies = Json().Deserialize<List<Run>>(Json().Serialize(runs.Where(r => r.RuleVersion == Rules.Version).ToList()));
    // Only v2 results can be exported. When none remain, this throws instead of writing an empty
    // packet.
    if (copies.Count == 0) throw new InvalidDataException("These are legacy time-only results. Reimport the original log to calculate motes, coin and Legend Ratings.");
    foreach (Run run in copies) run.Combat = null;
-   File.WriteAllText(path, Json().Serialize(new Packet { Schema = 1, Rules = "legend-rating-v2", Runs = copies }), new UTF8Encoding(false));
+   File.WriteAllText(path, Json().Serialize(new Packet { Schema = 1, Rules = Rules.Version, Runs = copies }), new UTF8Encoding(false));
   }
 
   public static List<Run> ReadPacket(string path) {
    // The file size is capped at the serializer's MaxJsonLength of 32 MiB.
    if (new FileInfo(path).Length > 33554432L) throw new InvalidDataException("Result files must be under 32 MB.");
    Packet packet = Json().Deserialize<Packet>(File.ReadAllText(path));
-   if (packet == null || packet.Schema != 1 || packet.Rules != "legend-rating-v2" || packet.Runs == null || packet.Runs.Count > 5000)
+   if (packet == null || packet.Schema != 1 || packet.Rules != Rules.Version || packet.Runs == null || packet.Runs.Count > 5000)
     throw new InvalidDataException("This file does not use Legend Rating v2. For older results, reimport the original game log in v0.2.0 or later.");
    List<Run> verified = new List<Run>();
    foreach (Run source in packet.Runs) {
@@ -536,7 +536,7 @@ namespace IAmLegend {
     }
     // Exactly one completion must replay, and its timing, level, difficulty, loot and closure must
     // equal the claim. When count is 0 the check stops before reading replayed.
-    if (count != 1 || replayed.Id != source.Id || replayed.Started != source.Started || replayed.Finished != source.Finished || replayed.ElapsedSeconds != source.ElapsedSeconds || replayed.Deaths != source.Deaths || replayed.Level != source.Level || replayed.LevelBonusSeconds != source.LevelBonusSeconds || replayed.Difficulty != source.Difficulty || replayed.Dungeon != source.Dungeon || source.RuleVersion != "legend-rating-v2" || !replayed.Loot.SameAs(source.Loot) || replayed.LootClosed != source.LootClosed)
+    if (count != 1 || replayed.Id != source.Id || replayed.Started != source.Started || replayed.Finished != source.Finished || replayed.ElapsedSeconds != source.ElapsedSeconds || replayed.Deaths != source.Deaths || replayed.Level != source.Level || replayed.LevelBonusSeconds != source.LevelBonusSeconds || replayed.Difficulty != source.Difficulty || replayed.Dungeon != source.Dungeon || source.RuleVersion != Rules.Version || !replayed.Loot.SameAs(source.Loot) || replayed.LootClosed != source.LootClosed)
      throw new InvalidDataException("A result does not match its timing and loot evidence. No results were imported.");
     // A non-empty claimed issue is kept. Otherwise the issue comes from the replay.
     if (!string.IsNullOrEmpty(source.Issue)) replayed.Issue = source.Issue;
