@@ -65,8 +65,8 @@ namespace IAmLegend {
     }
 
     public static class LootParser {
-        static readonly Regex Coin = new Regex("^You receive (?<coins>(?:[0-9,]+ (?:platinum|gold|silver|copper)(?:, | and )?)+) from the corpse\\.$", RegexOptions.Compiled);
-        static readonly Regex Sale = new Regex("^You looted .+ from (?<source>Reward Chest|.+'s corpse) and sold it for (?<coins>(?:[0-9,]+ (?:platinum|gold|silver|copper)(?:, | and )?)+|free)\\.$", RegexOptions.Compiled);
+        static readonly Regex Coin = new Regex("^You receive (?<coins>" + Money + ") from the corpse\\.$", RegexOptions.Compiled);
+        static readonly Regex Sale = new Regex("^You looted .+ from (?<source>Reward Chest|.+'s corpse) and sold it for (?<coins>" + Money + "|free)\\.$", RegexOptions.Compiled);
         static readonly Regex Mote = new Regex("^(?:You looted |--You have looted )(?<quantity>a|an|[0-9]+) (?<kind>Motes? of [A-Za-z ]+?) from (?<source>Reward Chest|.+'s corpse)(?: and stored it in your currency\\.?|\\.--)$", RegexOptions.Compiled);
         static readonly Regex Chest = new Regex("^(?:You looted |--You have looted ).+ from Reward Chest(?: and .+| to create .+|\\.--)$", RegexOptions.Compiled);
         static readonly Regex Amount = new Regex("(?<n>[0-9,]+) (?<unit>platinum|gold|silver|copper)", RegexOptions.Compiled);
