@@ -155,7 +155,7 @@ namespace IAmLegend {
         /// For example, benchmark 2400 and adjusted 1200 give 4000, and adjusted 4800 gives 1000. A
         /// non-positive time or an invalid benchmark gives 0.
         /// </summary>
-        public static decimal Performance(int adjusted, int benchmark) { return adjusted <= 0 || !ValidBenchmark(benchmark) ? 0 : BasePoints * (decimal)benchmark / (decimal)adjusted; }
+        public static decimal Performance(int adjusted, int benchmark) { return adjusted <= 0 || !ValidBenchmark(benchmark) ? 0 : BasePoints * (decimal)benchmark / adjusted; }
         public static long Rating(int adjusted, int benchmark, LootTotals loot) {
             // For example, 3 motes add 75 and 10 platinum add 5.
             decimal value = Performance(adjusted, benchmark) + (decimal)loot.Motes * MotePoints + loot.Platinum * PlatinumPoints;

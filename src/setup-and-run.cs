@@ -161,7 +161,7 @@ namespace IAmLegend {
     attempt.SoloDeclared = SoloDeclared;
     attempt.DeclaredLevel = DeclaredLevel;
     // The logged level is used when known. Otherwise the declared level is used.
-    attempt.Level = knownLevel.HasValue ? knownLevel.GetValueOrDefault() : DeclaredLevel;
+    attempt.Level = knownLevel ?? DeclaredLevel;
     attempt.LevelFromLog = knownLevel.HasValue;
     Active = attempt;
     // The last level-up line goes into the evidence so that replaying the evidence in a fresh
@@ -520,10 +520,9 @@ namespace IAmLegend {
      throw new InvalidDataException("A result is missing its log evidence.");
     if (source.DeclaredLevel < 1 || source.DeclaredLevel > 50) throw new InvalidDataException("Declared levels must be from 1 to 50.");
     if (source.BenchmarkSeconds != 0 && !Rules.ValidBenchmark(source.BenchmarkSeconds)) throw new InvalidDataException("Benchmark must be unset or between 1 minute and 24 hours.");
-    Run claimed = source;
     // The benchmark provider returns the claimed value, so the replayed id matches only if that
     // value is what produced the original id.
-    RaceEngine engine = new RaceEngine(source.Player, source.Server, source.SoloDeclared, source.DeclaredLevel, (dungeon, tier) => claimed.BenchmarkSeconds);
+    RaceEngine engine = new RaceEngine(source.Player, source.Server, source.SoloDeclared, source.DeclaredLevel, (dungeon, tier) => source.BenchmarkSeconds);
     Run replayed = null;
     int count = 0;
     foreach (string line in source.Evidence) {
