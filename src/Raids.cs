@@ -110,26 +110,26 @@ namespace IAmLegend {
             panel.Children.Add(Text(run.Player + "  ·  " + run.Server + "  /  " + run.Dungeon + "  /  " + run.Bracket, 19));
             panel.Children.Add(Text(run.Score, 70, true));
             panel.Children.Add(Text("LEGEND RATING  ·  " + run.Status + (run.Eligible ? "" : "  ·  UNRANKED"), 15, true));
-            var grid2 = new UniformGrid { Columns = 4, Rows = 3, Margin = new Thickness(0, 10, 0, 8) };
+            var stats = new UniformGrid { Columns = 4, Rows = 3, Margin = new Thickness(0, 10, 0, 8) };
             // With no combat data every stat shows a dash, so the zero placeholders passed in
             // below never appear.
             Func<long, string> n = value => combat == null ? "—" : value.ToString("N0");
-            grid2.Children.Add(Stat("ELAPSED TIME", run.RawTime));
+            stats.Children.Add(Stat("ELAPSED TIME", run.RawTime));
             // The divisor is at least 1, so a zero-length run cannot divide by zero. For example,
             // 90,000 damage over 600 seconds gives 150.0.
-            grid2.Children.Add(Stat("COMBINED RUN DPS", combat == null ? "—" : ((double)combat.TotalDamage / Math.Max(1, run.ElapsedSeconds)).ToString("N1")));
-            grid2.Children.Add(Stat("RECORDED KILLS", n(combat == null ? 0 : combat.Kills)));
-            grid2.Children.Add(Stat("PLAYER DEATHS", run.Deaths.ToString()));
-            grid2.Children.Add(Stat("PERSONAL DAMAGE", n(combat == null ? 0 : combat.Damage)));
-            grid2.Children.Add(Stat("RECOGNIZED PET DAMAGE", n(combat == null ? 0 : combat.PetDamage)));
-            grid2.Children.Add(Stat("DAMAGE TAKEN", n(combat == null ? 0 : combat.DamageTaken)));
-            grid2.Children.Add(Stat("HEALING CAST", n(combat == null ? 0 : combat.Healing)));
-            grid2.Children.Add(Stat("ADJUSTED TIME", run.AdjustedTime));
-            grid2.Children.Add(Stat("SCORED MOTES", (run.Loot ?? new LootTotals()).Motes.ToString()));
-            grid2.Children.Add(Stat("SCORED PLATINUM", (run.Loot ?? new LootTotals()).Platinum.ToString("N2")));
+            stats.Children.Add(Stat("COMBINED RUN DPS", combat == null ? "—" : ((double)combat.TotalDamage / Math.Max(1, run.ElapsedSeconds)).ToString("N1")));
+            stats.Children.Add(Stat("RECORDED KILLS", n(combat == null ? 0 : combat.Kills)));
+            stats.Children.Add(Stat("PLAYER DEATHS", run.Deaths.ToString()));
+            stats.Children.Add(Stat("PERSONAL DAMAGE", n(combat == null ? 0 : combat.Damage)));
+            stats.Children.Add(Stat("RECOGNIZED PET DAMAGE", n(combat == null ? 0 : combat.PetDamage)));
+            stats.Children.Add(Stat("DAMAGE TAKEN", n(combat == null ? 0 : combat.DamageTaken)));
+            stats.Children.Add(Stat("HEALING CAST", n(combat == null ? 0 : combat.Healing)));
+            stats.Children.Add(Stat("ADJUSTED TIME", run.AdjustedTime));
+            stats.Children.Add(Stat("SCORED MOTES", (run.Loot ?? new LootTotals()).Motes.ToString()));
+            stats.Children.Add(Stat("SCORED PLATINUM", (run.Loot ?? new LootTotals()).Platinum.ToString("N2")));
             // Max throws on an empty sequence, so the count check has to come first.
-            grid2.Children.Add(Stat("LARGEST HIT", n(combat == null || combat.Sources.Count == 0 ? 0 : combat.Sources.Values.Max(s => s.MaxHit))));
-            panel.Children.Add(grid2);
+            stats.Children.Add(Stat("LARGEST HIT", n(combat == null || combat.Sources.Count == 0 ? 0 : combat.Sources.Values.Max(s => s.MaxHit))));
+            panel.Children.Add(stats);
             panel.Children.Add(Text(string.Format("{0:N1} time + {1:N0} mote + {2:N1} coin points  ·  {3} benchmark", run.TimePoints, run.MotePoints, run.CoinPoints, Rules.Time(run.BenchmarkSeconds)), 15, true));
             panel.Children.Add(Text("Finished " + run.Finished + "  ·  Level " + run.LevelLabel + "  ·  " + run.LevelBonus + " level bonus  ·  " + run.Penalty + " death penalty", 13));
             panel.Children.Add(Text(combat == null ? "Combat data unavailable in this shared result. Import the original log for combat statistics." : "DPS = personal + recognized pet damage / full run time. Kills = recorded personal and recognized-pet killing blows.", 13));
